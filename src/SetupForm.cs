@@ -129,13 +129,12 @@ namespace DocPropSetup
 
         Panel NewPage()
         {
-            var p = new Panel
+            return new Panel
             {
                 Dock = DockStyle.Fill,
                 BackColor = Color.White,
                 Padding = new Padding(S(32), S(22), S(32), S(10)),
             };
-            return p;
         }
 
         Label NewLabel(string text, Font font, Color color, int x, int y, int w, int h)
@@ -347,8 +346,7 @@ namespace DocPropSetup
             try
             {
                 // Check box states are read before installing, while the options page is hidden.
-                string target = dir; bool wantDesktop = chkDesktop.Checked, wantMenu = chkMenu.Checked;
-                Installer.Install(target, wantDesktop, wantMenu, (pct, msg) =>
+                Installer.Install(dir, chkDesktop.Checked, chkMenu.Checked, (pct, msg) =>
                 {
                     // pct must stay within the bar's range, 0 to 100 by default, or setting Value
                     // throws. Install runs on the UI thread, so DoEvents lets the bar and label
